@@ -264,7 +264,7 @@ namespace Rtx64MessageBus
             // The buffer is freed right after the send. If RtmbSend throws, the allocation is
             // never released.
             Marshal.StructureToPtr(message, ptr, true);
-            MessageBusAPIs.RtmbSend(0, RTMB_MESSAGE_TYPE.Notify, (ulong)bufSize, ptr, true);
+            MessageBusAPIs.RtmbSend(0, RTMB_MESSAGE_TYPE.SystemNotification, (ulong)bufSize, ptr, true);
             Marshal.FreeHGlobal(ptr);
         }
 

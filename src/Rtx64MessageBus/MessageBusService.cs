@@ -80,8 +80,8 @@ namespace Rtx64MessageBus
                         if (logit != 0)
                         {
                             var path = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                            System.Diagnostics.Debug.Listeners.Add(new TextWriterTraceListener(path + "MessageBusLogDebug.txt"));
-                            System.Diagnostics.Trace.Listeners.Add(new TextWriterTraceListener(path + "MessageBusLog.txt"));
+                            System.Diagnostics.Debug.Listeners.Add(new TextWriterTraceListener(System.IO.Path.Combine(path, "MessageBusLogDebug.txt")));
+                            System.Diagnostics.Trace.Listeners.Add(new TextWriterTraceListener(System.IO.Path.Combine(path, "MessageBusLog.txt")));
                         }
                     }
                     catch (Exception e)
