@@ -19,7 +19,7 @@ namespace Rtx64MessageBus.Tests
     public class ServiceHost : IDisposable
     {
         public const string BusKey = @"software\rennolix";
-        static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+        internal static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
         readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly StringBuilder _output = new StringBuilder();
         readonly Process _process;

@@ -36,7 +36,7 @@ namespace Rtx64MessageBus.Tests
         [Fact]
         public void InstallerRunsUnderInstallUtil()
         {
-            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe Rtx64MessageBus.exe")
+            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + Path.Combine(BinDir, "Rtx64MessageBus.exe"))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
