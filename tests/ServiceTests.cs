@@ -36,8 +36,10 @@ namespace Rtx64MessageBus.Tests
         [Fact]
         public void InstallerRunsUnderInstallUtil()
         {
-            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + Path.Combine(BinDir, "Rtx64MessageBus.exe"))
+            // installutil takes a path that starts with / for an option.
+            var start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe Rtx64MessageBus.exe")
             {
+                WorkingDirectory = BinDir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
