@@ -22,9 +22,9 @@ namespace Rtx64MessageBus.Tests
         [Fact]
         public void FindingsReachChannelZeroAndTheEventLogOnceAfterStart()
         {
-            using (var tray = new TrayApp())
+            using (new TrayApp())
             using (var service = new ServiceHost(
-                (BusKey, Value("LogMessageBus", "int", 0)),
+                Value("LogMessageBus", "int", 0),
                 (@"software\rennolix\installedproducts", Value("Runtime", "string", "RTX64 Runtime 4.5")),
                 (@"software\rennolix\rtx64", Value("RTX64Dir", "string", "/opt/rtx64") + Value("BootConfiguration", "string", RtxBootGuid)),
                 (Processors(RtxBootGuid), Value("Element", "qword", 2)),

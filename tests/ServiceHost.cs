@@ -18,22 +18,24 @@ namespace Rtx64MessageBus.Tests
     /// </summary>
     public class ServiceHost : IDisposable
     {
-        public const string BusKey = @"software\rennolix";
         internal static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
         readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly StringBuilder _output = new StringBuilder();
         readonly Process _process;
 
-        public ServiceHost() : this((BusKey, Value("LogMessageBus", "int", 0)))
+        public ServiceHost() : this(Value("LogMessageBus", "int", 0))
         {
         }
 
-        /// <summary>Each key under HKLM with its value elements; the bus port is added to BusKey.</summary>
-        internal ServiceHost(params (string Key, string Values)[] registry)
+        /// <summary>
+        /// The value elements of SOFTWARE\RENNOLIX beside the bus port, then other keys under HKLM
+        /// with theirs.
+        /// </summary>
+        internal ServiceHost(string busValues, params (string Key, string Values)[] registry)
         {
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 Port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            WriteKey(BusKey, Value("MessageBusPort", "int", Port));
+            WriteKey(@"software\rennolix", Value("MessageBusPort", "int", Port) + busValues);
             foreach (var (key, values) in registry)
                 WriteKey(key, values);
             Directory.CreateDirectory(Home);
@@ -86,10 +88,8 @@ namespace Rtx64MessageBus.Tests
         void WriteKey(string key, string values)
         {
             var folder = Path.Combine(_dir, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
-            var file = Path.Combine(folder, "values.xml");
             Directory.CreateDirectory(folder);
-            var before = File.Exists(file) ? File.ReadAllText(file).Replace("<values>", "").Replace("</values>", "") : "";
-            File.WriteAllText(file, "<values>" + before + values + "</values>");
+            File.WriteAllText(Path.Combine(folder, "values.xml"), "<values>" + values + "</values>");
         }
 
         /// <summary>The entries of the local event log: type (1 error, 2 warning, 4 information) and text.</summary>
@@ -215,7 +215,6 @@ namespace Rtx64MessageBus.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file));
             File.Copy("/bin/sleep", _file);
-            Process.Start("chmod", "+x " + _file).WaitForExit();
             _process = Process.Start(_file, "600");
         }
 

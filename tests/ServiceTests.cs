@@ -12,7 +12,7 @@ namespace Rtx64MessageBus.Tests
         [Fact]
         public void StartBindsTheRegistryPortAndTracesAMissingLogSetting()
         {
-            using (var service = new ServiceHost((BusKey, "")))
+            using (var service = new ServiceHost(""))
             using (var client = new BusClient(service.Port))
             {
                 client.Send(RTMB_REQUESTED_OP.RTMB_SET_READ, 3);
@@ -56,7 +56,7 @@ namespace Rtx64MessageBus.Tests
         [Fact]
         public void TraceOutputGoesIntoThePersonalFolder()
         {
-            using (var service = new ServiceHost((BusKey, Value("LogMessageBus", "int", 1))))
+            using (var service = new ServiceHost(Value("LogMessageBus", "int", 1)))
             using (var client = new BusClient(service.Port))
             {
                 // An event log that can't be written to is traced.
