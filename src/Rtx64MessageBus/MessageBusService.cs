@@ -68,9 +68,9 @@ namespace Rtx64MessageBus
             try
             {
                 //Get Registry Value for port number
-                var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);
+                using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);
 
-                RegistryKey key = machine.OpenSubKey(subkey);
+                using RegistryKey key = machine.OpenSubKey(subkey);
                 if (key != null)
                 {
                     try
@@ -182,20 +182,20 @@ namespace Rtx64MessageBus
             {
                 while (!MessageBusService.ProgramDone)
                 {
-                    byte[] buffer = new byte[Marshal.SizeOf(pac)];
+                    byte[] buffer = new byte[Marshal.SizeOf(typeof(MessageBusPacket))];
                     try
                     {
                         recievedEP.Port = listenPort;
                         EndPoint ep = recievedEP;
                         int recv = listener.ReceiveFrom(buffer, ref ep);
 
-                        if (recv > Marshal.SizeOf(pac))
+                        if (recv > Marshal.SizeOf(typeof(MessageBusPacket)))
                             continue;
 
                         recievedEP = (IPEndPoint)ep;
 
-                        IntPtr pIn = Marshal.AllocHGlobal(Marshal.SizeOf(pac));
-                        RtlZeroMemory(pIn, Marshal.SizeOf(pac));
+                        IntPtr pIn = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MessageBusPacket)));
+                        RtlZeroMemory(pIn, Marshal.SizeOf(typeof(MessageBusPacket)));
 
 
                         Marshal.Copy(buffer, 0, pIn, recv);
