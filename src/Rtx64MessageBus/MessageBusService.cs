@@ -168,10 +168,10 @@ namespace Rtx64MessageBus
             if(!EventLog.SourceExists(MessageBusEventLog.Source))
                 EventLog.CreateEventSource(MessageBusEventLog.Source, MessageBusEventLog.Log);
             Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            int WSAECONNRESET = unchecked((int)0x9800000C);
+            int SIO_UDP_CONNRESET = unchecked((int)0x9800000C);
             byte[] optionInValue = new byte[1];
             byte[] optionOutValue = new byte[1];
-            listener.IOControl(WSAECONNRESET, optionInValue, optionOutValue);
+            listener.IOControl(SIO_UDP_CONNRESET, optionInValue, optionOutValue);
             var recievedEP = new IPEndPoint(IPAddress.Loopback, listenPort);
             listener.Bind(recievedEP);
 
@@ -227,7 +227,7 @@ namespace Rtx64MessageBus
                             listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                             optionInValue = new byte[1];
                             optionOutValue = new byte[1];
-                            listener.IOControl(WSAECONNRESET, optionInValue, optionOutValue);
+                            listener.IOControl(SIO_UDP_CONNRESET, optionInValue, optionOutValue);
                             listener.Bind(recievedEP);
                         }
                         continue;
@@ -303,7 +303,7 @@ namespace Rtx64MessageBus
                                         {
                                             if (channel == pac.channel)
                                             {
-                                                IPEndPoint dest = new IPEndPoint(IPAddress.Parse("127.0.0.1"), entry.port);
+                                                IPEndPoint dest = new IPEndPoint(IPAddress.Loopback, entry.port);
                                                 listener.SendTo(buffer, dest);
                                                 //special case in mb source
                                                 if (pac.channel == 0)
@@ -370,9 +370,9 @@ namespace Rtx64MessageBus
             return;
         }
 
-        static EventLogEntryType ConvertIconToLogEntryType(int notifyType)
+        static EventLogEntryType ConvertIconToLogEntryType(int iconType)
         {
-            switch(notifyType)
+            switch(iconType)
             {
                 case 2:
                     return EventLogEntryType.Warning;
