@@ -42,12 +42,12 @@ namespace Rtx64MessageBus
                     return _mgrScope;
                 }
 
-                var scope = new ConnectionOptions
+                var options = new ConnectionOptions
                 {
                     Impersonation = ImpersonationLevel.Impersonate,
                     EnablePrivileges = true,
                 };
-                _mgrScope = new ManagementScope(WMIRoot, scope);
+                _mgrScope = new ManagementScope(WMIRoot, options);
 
                 return _mgrScope;
             }
@@ -142,15 +142,15 @@ namespace Rtx64MessageBus
             {
                 var isInstalled = IsRtx64Installed();
                 var isSoftInstalled = IsRtx64SoftwareTreeInstalled();
-                bool isOpen = true;
+                bool activationUtilityClosed = true;
                 Mutex windowcheck = null;
                 try
                 {
-                    windowcheck = new Mutex(false, ActivationGUIMutextName, out isOpen);
+                    windowcheck = new Mutex(false, ActivationGUIMutextName, out activationUtilityClosed);
                 }
                 catch
                 {
-                    isOpen = true;
+                    activationUtilityClosed = true;
                 }
                 finally { windowcheck?.Dispose(); }
 
@@ -174,14 +174,14 @@ namespace Rtx64MessageBus
                 var bootGuidPresent = GetGuid(RtxBootEntry, out var rtxBootGuid);
                 var currentGuidPresent = GetGuid(CurrentBootEntry, out var currentBootGuid);
                
-                if (!bootGuidPresent && isOpen)
+                if (!bootGuidPresent && activationUtilityClosed)
                 {
-                    int isWarn = 2;
+                    int iconType = 2;
                     if (!_isNotFirstTime) {
-                        isWarn = 1;
+                        iconType = 1;
                         _isNotFirstTime = true;
                     }
-                    msgs.Add(new ToastMessage("No RTX64 boot configuration found. Please use the Activation and Configuration utility to create a configuration.",isWarn));
+                    msgs.Add(new ToastMessage("No RTX64 boot configuration found. Please use the Activation and Configuration utility to create a configuration.",iconType));
                     return;
                 }
 
