@@ -75,20 +75,20 @@ namespace Rtx64MessageBus
             // identifier.
             using (var bcdStore = new BcdStore(MgrScope, ""))
             {
-                ManagementBaseObject bcdObjObj;
+                ManagementBaseObject bcdObj;
 
                 try
                 {
-                    bcdStore.OpenObject(guid, out bcdObjObj);
+                    bcdStore.OpenObject(guid, out bcdObj);
                 }
                 catch (Exception)
                 {
                     return false;
                 }
 
-                var valid = bcdObjObj != null;
+                var valid = bcdObj != null;
 
-                bcdObjObj?.Dispose();
+                bcdObj?.Dispose();
 
                 return valid;
             }
@@ -117,10 +117,7 @@ namespace Rtx64MessageBus
 
                 Thread.Sleep(10000); // 10 seconds
 
-                var currentTime = DateTime.Now;
-                var span = currentTime - initialTime;
-
-                if (span >= hourSpan)
+                if (DateTime.Now - initialTime >= hourSpan)
                     break;
             }
 
