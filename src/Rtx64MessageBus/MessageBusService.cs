@@ -178,24 +178,25 @@ namespace Rtx64MessageBus
             var registry = new List<PortEntry>();
             int entryIndex = 0;
             MessageBusPacket pac = new MessageBusPacket();
+            int packetSize = Marshal.SizeOf(typeof(MessageBusPacket));
             try
             {
                 while (!MessageBusService.ProgramDone)
                 {
-                    byte[] buffer = new byte[Marshal.SizeOf(typeof(MessageBusPacket))];
+                    byte[] buffer = new byte[packetSize];
                     try
                     {
                         recievedEP.Port = listenPort;
                         EndPoint ep = recievedEP;
                         int recv = listener.ReceiveFrom(buffer, ref ep);
 
-                        if (recv > Marshal.SizeOf(typeof(MessageBusPacket)))
+                        if (recv > packetSize)
                             continue;
 
                         recievedEP = (IPEndPoint)ep;
 
-                        IntPtr pIn = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MessageBusPacket)));
-                        RtlZeroMemory(pIn, Marshal.SizeOf(typeof(MessageBusPacket)));
+                        IntPtr pIn = Marshal.AllocHGlobal(packetSize);
+                        RtlZeroMemory(pIn, packetSize);
 
 
                         Marshal.Copy(buffer, 0, pIn, recv);
